@@ -112,11 +112,13 @@ public abstract class SubstantiveDbContext : DbContext
     }
 
     /// <summary>
-    /// Timestamps are set before soft-delete processing runs on the tracked entries.
+    /// Timestamps are set before soft-delete processing runs on the tracked entries, and
+    /// auto-rotated concurrency tokens are renewed last, so soft deletes rotate them too.
     /// </summary>
     private void SaveChangePipeline()
     {
         ChangeTracker.UpdateTimestamps();
         ChangeTracker.SoftDeleteEntities();
+        ChangeTracker.UpdateAutoRotateConcurrencyTokens();
     }
 }

@@ -163,7 +163,8 @@ public abstract class SubstantiveWriteIntensiveDbContext : DbContext
     /// Applies framework-level save pipeline concerns.
     /// </summary>
     /// <remarks>
-    /// Called before every save operation. Detects changes, updates timestamps and applies soft-delete handling.
+    /// Called before every save operation. Detects changes, updates timestamps, applies soft-delete handling
+    /// and rotates auto-rotated concurrency tokens.
     /// </remarks>
     private void SaveChangePipeline()
     {
@@ -175,5 +176,6 @@ public abstract class SubstantiveWriteIntensiveDbContext : DbContext
         // Modified keeps its old UpdatedAt.
         ChangeTracker.UpdateTimestamps();
         ChangeTracker.SoftDeleteEntities();
+        ChangeTracker.UpdateAutoRotateConcurrencyTokens();
     }
 }
