@@ -29,22 +29,13 @@ public static class MsSqlDbContextUtils
         // entities have been registered.
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {
-            var clrType = entityType.ClrType;
-            // Skips any entity type whose ClrType is null, since there is no CLR type to pass to
-            // modelBuilder.Entity.
-            if (clrType is null)
-            {
-                continue;
-            }
-
-            var entityBuilder = modelBuilder.Entity(clrType);
             foreach (var property in entityType.GetProperties())
             {
                 // Matches both DateTimeOffset and nullable DateTimeOffset. Any column type set
                 // earlier on such properties is overwritten.
                 if (property.ClrType == typeof(DateTimeOffset) || property.ClrType == typeof(DateTimeOffset?))
                 {
-                    entityBuilder.Property(property.Name).HasColumnType(DateTimeOffsetColumnType);
+                    property.SetColumnType(DateTimeOffsetColumnType);
                 }
             }
         }

@@ -213,18 +213,11 @@ public static class PostgreSqlDbContextUtils
         // overrides earlier column types.
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {
-            var clrType = entityType.ClrType;
-            if (clrType is null)
-            {
-                continue;
-            }
-
-            var entityBuilder = modelBuilder.Entity(clrType);
             foreach (var property in entityType.GetProperties())
             {
                 if (property.ClrType == typeof(DateTimeOffset) || property.ClrType == typeof(DateTimeOffset?))
                 {
-                    entityBuilder.Property(property.Name).HasColumnType(timestampWithTimeZoneType);
+                    property.SetColumnType(timestampWithTimeZoneType);
                 }
             }
         }

@@ -28,9 +28,7 @@ public static class SqliteDbContextUtils
             foreach (var property in properties)
             {
                 // Configure the property to use the converter
-                modelBuilder.Entity(entityType.Name)
-                    .Property(property.Name)
-                    .HasConversion(new DateTimeOffsetToBinaryConverter());
+                entityType.FindProperty(property.Name)?.SetValueConverter(new DateTimeOffsetToBinaryConverter());
             }
         }
 
