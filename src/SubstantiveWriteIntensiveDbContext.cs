@@ -175,6 +175,9 @@ public abstract class SubstantiveWriteIntensiveDbContext : DbContext
         // Timestamps are stamped before the soft delete, so an entry changed from Deleted to
         // Modified keeps its old UpdatedAt.
         ChangeTracker.UpdateTimestamps();
+        // UpdatedAt is written on the entity, not through the tracker, so with auto-detect off it
+        // is saved only once changes are detected again.
+        ChangeTracker.DetectChanges();
         ChangeTracker.SoftDeleteEntities();
         ChangeTracker.UpdateAutoRotateConcurrencyTokens();
     }
