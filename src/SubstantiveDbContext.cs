@@ -55,13 +55,13 @@ public abstract class SubstantiveDbContext : DbContext
         // Every SaveChanges overload runs the same pipeline before the base save, so timestamps
         // and soft deletes apply whichever overload a caller or Datasync uses.
         SaveChangePipeline();
-        return base.SaveChanges();
+        return base.SaveChanges(acceptAllChangesOnSuccess: true);
     }
 
     public override Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
     {
         SaveChangePipeline();
-        return base.SaveChangesAsync(cancellationToken);
+        return base.SaveChangesAsync(acceptAllChangesOnSuccess: true, cancellationToken);
     }
 
     public override int SaveChanges(bool acceptAllChangesOnSuccess)

@@ -88,14 +88,14 @@ public abstract class SubstantiveWriteIntensiveDbContext : DbContext
         // The pipeline runs before base.SaveChanges, so timestamps and soft-delete state changes
         // are part of the same save.
         SaveChangePipeline();
-        return base.SaveChanges();
+        return base.SaveChanges(acceptAllChangesOnSuccess: true);
     }
 
     /// <inheritdoc/>
     public override Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
     {
         SaveChangePipeline();
-        return base.SaveChangesAsync(cancellationToken);
+        return base.SaveChangesAsync(acceptAllChangesOnSuccess: true, cancellationToken);
     }
 
     /// <inheritdoc/>

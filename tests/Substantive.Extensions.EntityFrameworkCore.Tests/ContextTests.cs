@@ -43,6 +43,7 @@ public class ContextTests
         var removed = Stored();
         Assert.True(removed.Deleted);
         Assert.NotNull(removed.DeletedAt);
+        Assert.Equal(edited.UpdatedAt, removed.UpdatedAt);
         using var after = create();
         Assert.Empty(after.Set<Tag>());
     }
