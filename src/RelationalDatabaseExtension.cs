@@ -1,6 +1,8 @@
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -44,9 +46,9 @@ public static class RelationalDatabaseExtension
                 {
                     TDbContext db = scope.ServiceProvider.GetRequiredService<TDbContext>();
 
-                    // The in-memory provider cannot run migrations, so the schema is created from
-                    // the model instead.
-                    if (db.Database.IsInMemory())
+                    // Non-relational providers (in-memory, Cosmos) cannot run migrations, so the
+                    // schema is created from the model instead.
+                    if (!db.Database.IsRelational())
                     {
                         await db.Database.EnsureCreatedAsync(cancellationToken).ConfigureAwait(false);
                         return;
@@ -54,7 +56,7 @@ public static class RelationalDatabaseExtension
 
                     // An exception here faults a task that nobody awaits, so the log entry is the
                     // only visible trace of the failure.
-                    await EnsureMigratableAsync(db.Database).ConfigureAwait(false);
+                    await EnsureMigratableAsync(db.Database, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -80,27 +82,28 @@ public static class RelationalDatabaseExtension
         CancellationToken cancellationToken = default)
         where TDbContext : DbContext
     {
-        if (database.IsInMemory())
+        if (!database.IsRelational())
         {
-            // In-memory databases don't support migrations.
+            // Non-relational databases (in-memory, Cosmos) don't support migrations.
             await database.EnsureCreatedAsync(cancellationToken).ConfigureAwait(false);
             return;
         }
 
-        await EnsureMigratableAsync(database).ConfigureAwait(false);
+        await EnsureMigratableAsync(database, cancellationToken).ConfigureAwait(false);
     }
 
     private static async Task EnsureMigratableAsync(
-        this DatabaseFacade database)
+        this DatabaseFacade database,
+        CancellationToken cancellationToken)
     {
         // If the database has never been created (not even with EF Core migrations),
         // an "empty" database (or missing __EFMigrationsHistory) is a hard blocker for MigrateAsync.
         // We handle this by checking if we can connect, and if so, verifying if migrations history exists.
-        if (!await database.CanConnectAsync().ConfigureAwait(false))
+        if (!await database.CanConnectAsync(cancellationToken).ConfigureAwait(false))
         {
             // Database doesn't exist, MigrateAsync will proceed to create it and apply migrations.
             // This is the correct behavior for a fresh installation.
-            await database.MigrateAsync().ConfigureAwait(false);
+            await database.MigrateAsync(cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -112,7 +115,7 @@ public static class RelationalDatabaseExtension
 
         try
         {
-            await connection.OpenAsync().ConfigureAwait(false);
+            await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             await using var cmd = connection.CreateCommand();
             cmd.CommandText = provider switch
             {
@@ -129,12 +132,17 @@ public static class RelationalDatabaseExtension
             };
 
             // The probe returns 1 when the table exists and no row (null) when it is absent.
-            var exists = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
+            var exists = await cmd.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
             if (exists is null)
             {
                 // Migrations history missing in an existing database:
-                // create the history table with a baseline record.
-                await CreateBaselineMigrationAsync(connection, provider).ConfigureAwait(false);
+                // create the history table with a baseline record. A database that already holds
+                // every table of the model is taken as built by the known migrations, which are
+                // recorded with the baseline so that MigrateAsync does not run them again.
+                IEnumerable<string> builtMigrationIds = await HoldsModelTablesAsync(database, connection, cancellationToken).ConfigureAwait(false)
+                    ? database.GetMigrations()
+                    : [];
+                await CreateBaselineMigrationAsync(connection, provider, builtMigrationIds, cancellationToken).ConfigureAwait(false);
             }
         }
         finally
@@ -145,10 +153,36 @@ public static class RelationalDatabaseExtension
         }
 
         // Now that the table exists (either currently or after baselining), run migrations.
-        await database.MigrateAsync().ConfigureAwait(false);
+        await database.MigrateAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    private static async Task CreateBaselineMigrationAsync(DbConnection connection, EFSupportedDatabaseProvider provider)
+    private static async Task<bool> HoldsModelTablesAsync(DatabaseFacade database, DbConnection connection, CancellationToken cancellationToken)
+    {
+        ISqlGenerationHelper sqlGenerationHelper = database.GetService<ISqlGenerationHelper>();
+        foreach (var table in database.GetService<IModel>().GetRelationalModel().Tables)
+        {
+            await using var cmd = connection.CreateCommand();
+            // Only the table's delimited name goes into this probe, which reads no row and fails
+            // when the table is missing.
+            cmd.CommandText = $"SELECT 1 FROM {sqlGenerationHelper.DelimitIdentifier(table.Name, table.Schema)} WHERE 1 = 0";
+            try
+            {
+                await cmd.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (DbException)
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    private static async Task CreateBaselineMigrationAsync(
+        DbConnection connection,
+        EFSupportedDatabaseProvider provider,
+        IEnumerable<string> builtMigrationIds,
+        CancellationToken cancellationToken)
     {
         // The baseline row records this product version string alongside a fixed migration id.
         string productVersion = ProductInfo.GetVersion();
@@ -177,7 +211,7 @@ public static class RelationalDatabaseExtension
                 _ => throw new NotSupportedException("Database provider not supported for baseline creation.")
             };
 
-            await createCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
+            await createCmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
         // Insert the baseline record
@@ -205,7 +239,14 @@ public static class RelationalDatabaseExtension
             productVersionParam.Value = productVersion;
             insertCmd.Parameters.Add(productVersionParam);
 
-            await insertCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
+            await insertCmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+
+            // Each migration that the existing schema already holds is recorded the same way.
+            foreach (string migrationId in builtMigrationIds)
+            {
+                migrationIdParam.Value = migrationId;
+                await insertCmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            }
         }
     }
 

@@ -44,9 +44,9 @@ public static class SqliteServiceExtensions
         // in-memory database is discarded once its last connection closes.
         connection.Open();
 
-        // Registering the existing instance as a singleton means every consumer with this key
-        // receives the same open connection.
-        services.AddKeyedSingleton(typeof(SqliteConnection), serviceKey, connection);
+        // Registering a factory of the existing instance as a singleton means every consumer with
+        // this key receives the same open connection, and the container disposes it with itself.
+        services.AddKeyedSingleton(typeof(SqliteConnection), serviceKey, (_, _) => connection);
 
         return services;
     }

@@ -51,11 +51,13 @@ public class MigrationTests
     }
 
     [Theory]
-    [InlineData(EFSupportedDatabaseProvider.Sqlite, false)]
-    [InlineData(EFSupportedDatabaseProvider.Sqlite, true)]
-    [InlineData(EFSupportedDatabaseProvider.PostgreSQL, false)]
-    [InlineData(EFSupportedDatabaseProvider.PostgreSQL, true)]
-    public async Task Migrations_are_applied_with_a_baseline_for_an_existing_database(EFSupportedDatabaseProvider provider, bool existing)
+    [InlineData(EFSupportedDatabaseProvider.Sqlite, false, false)]
+    [InlineData(EFSupportedDatabaseProvider.Sqlite, true, false)]
+    [InlineData(EFSupportedDatabaseProvider.Sqlite, true, true)]
+    [InlineData(EFSupportedDatabaseProvider.PostgreSQL, false, false)]
+    [InlineData(EFSupportedDatabaseProvider.PostgreSQL, true, false)]
+    [InlineData(EFSupportedDatabaseProvider.PostgreSQL, true, true)]
+    public async Task Migrations_are_applied_with_a_baseline_for_an_existing_database(EFSupportedDatabaseProvider provider, bool existing, bool holdsModelTables)
     {
         using var context = new MigrationContext(Options(provider, $"migrate_{Guid.NewGuid():N}"));
         if (existing)
@@ -63,6 +65,11 @@ public class MigrationTests
             var creator = context.GetService<Microsoft.EntityFrameworkCore.Storage.IRelationalDatabaseCreator>();
             creator.Create();
             context.Database.ExecuteSqlRaw("CREATE TABLE \"Legacy\" (\"Id\" integer)");
+            if (holdsModelTables)
+            {
+                creator.CreateTables();
+                context.Database.ExecuteSqlRaw("INSERT INTO \"Widgets\" (\"Id\", \"Name\") VALUES (2, 'kept')");
+            }
         }
 
         try
@@ -73,6 +80,7 @@ public class MigrationTests
             Assert.Equal(expected, context.Database.GetAppliedMigrations().Order());
             context.Add(new Tag { Id = 1, Name = "migrated" });
             context.SaveChanges();
+            Assert.Equal(holdsModelTables ? 2 : 1, context.Set<Tag>().Count());
         }
         finally
         {
