@@ -52,8 +52,8 @@ public class DynamicDbContextFactory : IDynamicDbContextFactory
 {
     public IDynamicDbContext CreateDbContext(
         string connectionString,
-        EFSupportedDatabaseProvider providerName)
+        EFSupportedDatabaseProvider provider)
     {
-        return new DynamicDbContext(connectionString, providerName);
+        return new DynamicDbContext(connectionString, provider);
     }
 }

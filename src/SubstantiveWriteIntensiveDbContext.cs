@@ -120,7 +120,7 @@ public abstract class SubstantiveWriteIntensiveDbContext : DbContext
     {
     }
 
-    private static void ConfigureTablesProperties(ModelBuilder modelBuilder, string databaseProvider)
+    private static void ConfigureTablesProperties(ModelBuilder modelBuilder, string? databaseProvider)
     {
     }
 
