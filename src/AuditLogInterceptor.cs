@@ -20,9 +20,9 @@ public class AuditLogInterceptor : SaveChangesInterceptor
     /// <param name="loggerFactory">Logger factory to resolve the interceptor logger.</param>
     public AuditLogInterceptor(ILoggerFactory loggerFactory)
     {
-        // The category is a fixed string, not the type's full name, so log filters have to use
+        // The category is the type's short name, not its full name, so log filters have to use
         // "AuditLogInterceptor".
-        this.logger = loggerFactory.CreateLogger("AuditLogInterceptor");
+        this.logger = loggerFactory.CreateLogger(nameof(AuditLogInterceptor));
     }
 
     /// <inheritdoc/>
@@ -65,12 +65,7 @@ public class AuditLogInterceptor : SaveChangesInterceptor
                 continue;
             }
 
-            // AuditEntry.From can return null, and such entries are dropped.
-            var auditEntry = AuditEntry.From(entry);
-            if (auditEntry is not null)
-            {
-                auditEntries.Add(auditEntry);
-            }
+            auditEntries.Add(AuditEntry.From(entry));
         }
 
         // Returns early, so nothing is logged for saves with no changes.

@@ -63,7 +63,7 @@ public static class AutoRotateConcurrencyTokenChangeTrackerExtensions
 
         // Nullable wrappers are unwrapped so that int? and Guid? etc. match the same list as their
         // underlying types.
-        Type? clrType = Nullable.GetUnderlyingType(metadata.ClrType) ?? metadata.ClrType;
+        Type clrType = Nullable.GetUnderlyingType(metadata.ClrType) ?? metadata.ClrType;
         return clrType == typeof(byte[])
             || clrType == typeof(Guid)
             || clrType == typeof(string)
@@ -79,7 +79,7 @@ public static class AutoRotateConcurrencyTokenChangeTrackerExtensions
 
     private static void UpdateConcurrencyTokenValue(PropertyEntry property, EntityState entryState)
     {
-        Type? clrType = Nullable.GetUnderlyingType(property.Metadata.ClrType) ?? property.Metadata.ClrType;
+        Type clrType = Nullable.GetUnderlyingType(property.Metadata.ClrType) ?? property.Metadata.ClrType;
         // Modified entries always get a new token; added entries only when the current value is
         // null or the type's empty value.
         bool force = entryState == EntityState.Modified || IsNullOrDefault(property.CurrentValue, clrType);

@@ -68,13 +68,11 @@ public class BlockingDangerousCommandInterceptor : DbCommandInterceptor
 
         // Commands that pass return early; only blocked ones are logged and rejected.
         if (!TryGetBlockedReason(commandText, out var blockedReason)) return;
-        else
-        {
-            // The full command text is logged here, while the exception message carries only the
-            // reason.
-            logger.LogWarning("Blocked dangerous SQL command. Reason: " + blockedReason + ". CommandText: " + command.CommandText);
-            throw new InvalidOperationException("Blocked dangerous SQL command: " + blockedReason + ".");
-        }
+
+        // The full command text is logged here, while the exception message carries only the
+        // reason.
+        logger.LogWarning("Blocked dangerous SQL command. Reason: " + blockedReason + ". CommandText: " + command.CommandText);
+        throw new InvalidOperationException("Blocked dangerous SQL command: " + blockedReason + ".");
     }
 
     private static bool TryGetBlockedReason(string sql, out string? blockedReason)

@@ -18,7 +18,7 @@ public static class RelationalDatabaseExtension
 
     /// <summary>
     /// Automatically migrate database schema changes using the specified DbContext class name 
-    /// in the web application's service-fscope.
+    /// in the web application's service scope.
     /// It inject DbContext's database properties and functions to perform real-time migration
     /// It is implemented asynchronously in order not to block the thread of the web application. 
     /// it can simply be called at the end of the data context configuration in Program.cs

@@ -67,7 +67,7 @@ public static class SqliteDbContextUtils
     /// <param name="entityTypeBuilder">The entity configuration to be extended.</param>
     /// <param name="propertyExpression">The lambda expression representing the property to be configured.</param>
     /// <returns>The property builder so that it can be chained.</returns>
-    public static Microsoft.EntityFrameworkCore.Metadata.Builders.PropertyBuilder<TProperty> HasJsonTextColumn<TEntity, TProperty>(this EntityTypeBuilder<TEntity> entityTypeBuilder, Expression<Func<TEntity, TProperty>> propertyExpression)
+    public static PropertyBuilder<TProperty> HasJsonTextColumn<TEntity, TProperty>(this EntityTypeBuilder<TEntity> entityTypeBuilder, Expression<Func<TEntity, TProperty>> propertyExpression)
         where TEntity : class
     {
         ArgumentNullException.ThrowIfNull(entityTypeBuilder);
