@@ -13,6 +13,7 @@ public static class PostgreSqlDbContextUtils
 {
     private const string CitextExtensionName = "citext";
     private const string PgTrgmExtensionName = "pg_trgm";
+    private const string TimestampWithTimeZoneColumnType = "timestamp with time zone";
 
     /// <summary>
     /// Configures a PostgreSQL extension used by the provider model.
@@ -169,7 +170,7 @@ public static class PostgreSqlDbContextUtils
         ArgumentNullException.ThrowIfNull(propertyExpression);
 
         // Npgsql stores this type in UTC, so the original offset is not kept on the round trip.
-        return entityTypeBuilder.Property(propertyExpression).HasColumnType("timestamp with time zone");
+        return entityTypeBuilder.Property(propertyExpression).HasColumnType(TimestampWithTimeZoneColumnType);
     }
 
     /// <summary>
@@ -190,7 +191,7 @@ public static class PostgreSqlDbContextUtils
         ArgumentNullException.ThrowIfNull(entityTypeBuilder);
         ArgumentNullException.ThrowIfNull(propertyExpression);
 
-        return entityTypeBuilder.Property(propertyExpression).HasColumnType("timestamp with time zone");
+        return entityTypeBuilder.Property(propertyExpression).HasColumnType(TimestampWithTimeZoneColumnType);
     }
 
     /// <summary>
@@ -206,9 +207,6 @@ public static class PostgreSqlDbContextUtils
     {
         ArgumentNullException.ThrowIfNull(modelBuilder);
 
-        // Same text as in the single-property helpers; when changing it, change all three
-        // together.
-        const string timestampWithTimeZoneType = "timestamp with time zone";
         // Same approach as the SQL Server version: it covers entities registered so far and
         // overrides earlier column types.
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
@@ -217,7 +215,7 @@ public static class PostgreSqlDbContextUtils
             {
                 if (property.ClrType == typeof(DateTimeOffset) || property.ClrType == typeof(DateTimeOffset?))
                 {
-                    property.SetColumnType(timestampWithTimeZoneType);
+                    property.SetColumnType(TimestampWithTimeZoneColumnType);
                 }
             }
         }
